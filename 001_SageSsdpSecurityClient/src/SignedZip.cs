@@ -15,6 +15,7 @@ using Org.BouncyCastle.Crypto.Parameters;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
+using Sage.Ssdp.Security.Client.Properties;
 
 namespace Sage.Ssdp.Security.Client{
 	

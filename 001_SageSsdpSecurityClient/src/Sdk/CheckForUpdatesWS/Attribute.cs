@@ -1,0 +1,16 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Xml.Serialization;
+
+namespace Sage.Ssdp.Security.Client.Sdk.CheckForUpdatesWS
+{
+  [Serializable]
+  [XmlType(Namespace = "http://update.au.ssdp.sage.com/types")]
+  [ComVisible(false)]
+  public class Attribute
+  {
+    public string Key { get; set; }
+
+    public string Value { get; set; }
+  }
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Xml.Serialization;
+
+namespace Sage.Ssdp.Security.Client.Sdk.CheckForUpdatesWS
+{
+  [Serializable]
+  [XmlType(Namespace = "http://update.au.ssdp.sage.com/types")]
+  [ComVisible(false)]
+  public class DownloadLink
+  {
+    public string URI { get; set; }
+  }
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Xml.Serialization;
+
+namespace Sage.Ssdp.Security.Client.Sdk.CheckForUpdatesWS
+{
+  [Serializable]
+  [XmlType(Namespace = "http://update.au.ssdp.sage.com/types")]
+  [ComVisible(false)]
+  public class SoftwareUpdateBundle
+  {
+    public string Name { get; set; }
+
+    [XmlElement]
+    public SoftwareUpdate[] SoftwareUpdate { get; set; }
+  }
+}
