@@ -1,0 +1,120 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// A TCP relay to the update service stand-in: the client's proxy (a request with an absolute
+    /// URI goes on to the stand-in) or the address that the client is given. It keeps what the
+    /// client sent, and can answer slowly (Delay ms a KB) or never (Silent).
+    /// </summary>
+    public class Relay : IDisposable
+    {
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly ManualResetEvent _closed = new ManualResetEvent(false);
+        private readonly int _target;
+        public readonly StringBuilder Sent = new StringBuilder();
+        public int Delay;
+        public bool Silent;
+
+        public Relay(int target)
+        {
+            _target = target;
+            _listener.Start();
+            new Thread(Accept) { IsBackground = true }.Start();
+        }
+
+        public int Port
+        {
+            get { return ((IPEndPoint)_listener.LocalEndpoint).Port; }
+        }
+
+        public string Text
+        {
+            get { lock (Sent) return Sent.ToString(); }
+        }
+
+        public void Dispose()
+        {
+            _closed.Set();
+            _listener.Stop();
+        }
+
+        private void Accept()
+        {
+            try
+            {
+                while (true)
+                {
+                    TcpClient client = _listener.AcceptTcpClient();
+                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        private void Serve(TcpClient client)
+        {
+            using (client)
+            {
+                NetworkStream fromClient = client.GetStream();
+                string head = "";
+                while (!head.EndsWith("\r\n\r\n"))
+                {
+                    int b = fromClient.ReadByte();
+                    if (b < 0) return;
+                    head += (char)b;
+                }
+                Record(head);
+                if (Silent)
+                {
+                    _closed.WaitOne();
+                    return;
+                }
+                if (Regex.IsMatch(head, @"^\S+ http://"))
+                {
+                    head = Regex.Replace(head, @"^(\S+) http://[^/]+", "$1 ");
+                    head = Regex.Replace(head, @"\nHost: [^\r]*", "\nHost: 127.0.0.1:" + _target);
+                }
+                using (TcpClient server = new TcpClient("127.0.0.1", _target))
+                {
+                    NetworkStream toServer = server.GetStream();
+                    byte[] bytes = Encoding.ASCII.GetBytes(head);
+                    toServer.Write(bytes, 0, bytes.Length);
+                    new Thread(() => Copy(fromClient, toServer, 0, true)) { IsBackground = true }.Start();
+                    Copy(toServer, fromClient, Delay, false);
+                }
+            }
+        }
+
+        private void Record(string text)
+        {
+            lock (Sent) Sent.Append(text);
+        }
+
+        private void Copy(Stream from, Stream to, int delay, bool record)
+        {
+            byte[] buffer = new byte[1024];
+            int count;
+            try
+            {
+                while ((count = from.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    if (record) Record(Encoding.UTF8.GetString(buffer, 0, count));
+                    to.Write(buffer, 0, count);
+                    Thread.Sleep(delay);
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+}
