@@ -1097,8 +1097,8 @@ namespace Sage.Ssdp.Security.Client
 				{
 					update = this._downloads[requestId].Instance;
 				}
-				// A handler called directly can set this through the ref parameter to cancel the
-				// download.
+				// A handler can set this through the ref parameter to cancel the download. Through
+				// Invoke, the value comes back in the argument array.
 				bool cancelDownload = false;
 				if (!InvokeRequired)
 				{
@@ -1106,7 +1106,9 @@ namespace Sage.Ssdp.Security.Client
 				}
 				else
 				{
-					this.Invoke(_progressUpdatedEvent, requestId, update, progress, bytesReceived, cancelDownload);
+					object[] args = new object[] { requestId, update, progress, bytesReceived, cancelDownload };
+					this.Invoke(_progressUpdatedEvent, args);
+					cancelDownload = (bool)args[4];
 				}
 				if (cancelDownload)
 				{
