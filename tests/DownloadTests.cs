@@ -21,6 +21,7 @@ namespace Security.Tests
         AutoUpdateClient Client;
         ISoftwareUpdate Update;
         bool Completed;
+        string CompletedMessage;
         int Cancels;
 
         public DownloadTests()
@@ -82,6 +83,7 @@ namespace Security.Tests
             {
                 Assert.Same(Update, update);
                 Events.Add("completed " + requestId + " " + Thread.CurrentThread.ManagedThreadId + " " + success);
+                CompletedMessage = message;
                 Completed = true;
             };
         }
@@ -249,6 +251,27 @@ namespace Security.Tests
 
             AssertCompletedOnce(requestId, false);
             Assert.Contains("A web file download request has timed out. Maybe set up a proxy server?", Log);
+
+        }
+
+        [Fact]
+        public void ADownloadWithoutActivityTimesOut()
+        {
+            Check();
+            Relay.Silent = true;
+            Client.ConnectTimeout = 2000;
+            Client.DownloadActivityTimeout = 500;
+            List<object> unhandled = new List<object>();
+            UnhandledExceptionEventHandler handler = (sender, e) => unhandled.Add(e.ExceptionObject);
+            AppDomain.CurrentDomain.UnhandledException += handler;
+
+            int requestId = Client.DownloadUpdate(Update);
+
+            AssertCompletedOnce(requestId, false);
+            Assert.Equal("Download has timed out.", CompletedMessage);
+            Thread.Sleep(2500);
+            AppDomain.CurrentDomain.UnhandledException -= handler;
+            Assert.Empty(unhandled);
         }
     }
 }

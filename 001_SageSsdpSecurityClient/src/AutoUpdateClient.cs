@@ -669,8 +669,8 @@ namespace Sage.Ssdp.Security.Client
 			WsCheckFor.SoftwareUpdate su = this.ResolveSoftwareUpdate(update);
 
 			// The id and its event queue must be registered before the handlers are attached and
-			// the thread starts. The dl_ handlers index _raisedEvents[requestId] directly and
-			// would throw on a missing key.
+			// the thread starts. The dl_ handlers drop the events of an id without a queue, such as
+			// those that the downloader still raises after an activity timeout.
 			int requestId = this.GetNewRequestId();
 
 			OnMessage("Initializing download.");
@@ -817,7 +817,8 @@ namespace Sage.Ssdp.Security.Client
 		{
 			lock (_raisedEventsSyncRoot)
 			{
-				_raisedEvents[args.EventData.RequestId].Enqueue(args);
+				if (_raisedEvents.ContainsKey(args.EventData.RequestId))
+					_raisedEvents[args.EventData.RequestId].Enqueue(args);
 			}
 		}
 
@@ -826,7 +827,8 @@ namespace Sage.Ssdp.Security.Client
 		{
 			lock (_raisedEventsSyncRoot)
 			{
-				_raisedEvents[args.EventData.RequestId].Enqueue(args);
+				if (_raisedEvents.ContainsKey(args.EventData.RequestId))
+					_raisedEvents[args.EventData.RequestId].Enqueue(args);
 			}
 		}
 
@@ -835,7 +837,8 @@ namespace Sage.Ssdp.Security.Client
 		{
 			lock (_raisedEventsSyncRoot)
 			{
-				_raisedEvents[args.EventData.RequestId].Enqueue(args);
+				if (_raisedEvents.ContainsKey(args.EventData.RequestId))
+					_raisedEvents[args.EventData.RequestId].Enqueue(args);
 			}
 		}
 
