@@ -35,16 +35,16 @@ namespace Security.Tests
         [Fact]
         public void CheckForUpdatesExSendsTheAttributesAndFillsInTheOS()
         {
-            using (Relay relay = new Relay(Port))
+            using (Proxy proxy = new Proxy(Port))
             using (AutoUpdateClient client = NewClient())
             {
-                client.UpdateServiceUri = ServiceUri("127.0.0.1", relay.Port);
+                UseProxy(client, proxy);
                 AppInstall install = new AppInstall { ProductId = "PAY", VersionId = "3.1" };
                 install.addAttribute("Edition", "Pro");
                 install.addAttribute("Seats", "5");
 
                 Assert.Equal("PAY-3.2", Assert.Single(client.CheckForUpdatesEx(install)).UpdateId);
-                string sent = relay.Text;
+                string sent = proxy.Text;
                 Assert.Contains("<Attributes><Key>Edition</Key><Value>Pro</Value></Attributes><Attributes><Key>Seats</Key><Value>5</Value></Attributes>", sent);
                 Assert.Contains("<OS>Windows." + Environment.OSVersion.Version.Major + "." + Environment.OSVersion.Version.Minor + "</OS>", sent);
                 Assert.Contains("<DetailedOS>" + Environment.OSVersion.VersionString + "</DetailedOS>", sent);
@@ -93,15 +93,10 @@ namespace Security.Tests
         [Fact]
         public void CheckGoesThroughTheProxy()
         {
-            using (Relay proxy = new Relay(Port))
+            using (Proxy proxy = new Proxy(Port))
             using (AutoUpdateClient client = NewClient())
             {
-                client.UpdateServiceUri = ServiceUri("updates.test", Port);
-                client.UseProxy = true;
-                client.UseDefaultProxy = false;
-                client.ProxyAddress = "http://127.0.0.1:" + proxy.Port;
-                client.UseDefaultProxyCredentials = false;
-                client.ProxyCredentialUsername = "user";
+                UseProxy(client, proxy);
 
                 Assert.Equal("ACC-1.1", Assert.Single(client.CheckForUpdates("ACC", "1.0")).UpdateId);
                 Assert.StartsWith("POST http://updates.test:" + Port + "/au/services/UpdateService ", proxy.Text);

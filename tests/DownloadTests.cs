@@ -17,7 +17,7 @@ namespace Security.Tests
         const string Archive = "accounts-1.1.zip";
         readonly string Download = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly List<string> Events = new List<string>();
-        readonly Relay Relay;
+        readonly Proxy Proxy;
         AutoUpdateClient Client;
         ISoftwareUpdate Update;
         bool Completed;
@@ -26,14 +26,14 @@ namespace Security.Tests
 
         public DownloadTests()
         {
-            Relay = new Relay(Port);
+            Proxy = new Proxy(Port);
             Directory.CreateDirectory(Download);
         }
 
         public override void Dispose()
         {
             Client.Dispose();
-            Relay.Dispose();
+            Proxy.Dispose();
             Directory.Delete(Download, true);
             base.Dispose();
         }
@@ -63,14 +63,14 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Signs the update, checks through the relay (so that the download link leads through it
-        /// too) and subscribes to the download events, recording them with their thread.
+        /// Signs the update, checks through the proxy (which the download then goes through too)
+        /// and subscribes to the download events, recording them with their thread.
         /// </summary>
         void Check(bool cancelOnProgress = false)
         {
             Sign();
             Client = NewClient();
-            Client.UpdateServiceUri = ServiceUri("127.0.0.1", Relay.Port);
+            UseProxy(Client, Proxy);
             Client.DownloadDir = Download;
             Update = Client.CheckForUpdates("ACC", "1.0").Single();
             Client.ProgressUpdated += (int requestId, ISoftwareUpdate update, int progress, int bytesReceived, ref bool cancel) =>
@@ -113,13 +113,14 @@ namespace Security.Tests
         public void DownloadUpdateVerifiesUpToThePublisherCheck()
         {
             Check();
-            Assert.Equal("http://127.0.0.1:" + Relay.Port + "/files/" + Archive, Client.DownloadFileURI(Update));
+            Assert.Equal("http://updates.test:" + Port + "/files/" + Archive, Client.DownloadFileURI(Update));
 
             int requestId = Client.DownloadUpdate(Update);
 
             Assert.Contains("progress " + requestId + " " + Thread.CurrentThread.ManagedThreadId, Events);
             AssertCompletedOnce(requestId, false);
             Assert.Contains(Log, line => line.StartsWith("Downloaded file to: ") && line.EndsWith(Archive));
+            Assert.Contains("GET http://updates.test:" + Port + "/files/" + Archive + " HTTP/1.1", Proxy.Text);
             Assert.Contains(Log, line => line.StartsWith("SecurityException: ") && line.Contains("Not a ") && line.Contains(" certificate CN=Update Signer"));
             Assert.Empty(Directory.GetFileSystemEntries(Download));
 
@@ -149,7 +150,7 @@ namespace Security.Tests
         public void CancelDownloadEndsTheDownload()
         {
             Check();
-            Relay.Delay = 20;
+            Proxy.Delay = 20;
             int requestId = Client.DownloadUpdateAsync(Update);
 
             PumpUntilCompleted(() => Client.CancelDownload(requestId));
@@ -165,7 +166,7 @@ namespace Security.Tests
         public void TheCancelFlagOfProgressUpdatedEndsTheDownload(bool async)
         {
             Check(true);
-            Relay.Delay = 20;
+            Proxy.Delay = 20;
 
             int requestId = async ? Client.DownloadUpdateAsync(Update) : Client.DownloadUpdate(Update);
             PumpUntilCompleted();
@@ -244,7 +245,7 @@ namespace Security.Tests
         public void ADownloadThatNeverStartsTimesOut()
         {
             Check();
-            Relay.Silent = true;
+            Proxy.Silent = true;
             Client.ConnectTimeout = 1000;
 
             int requestId = Client.DownloadUpdate(Update);
@@ -258,7 +259,7 @@ namespace Security.Tests
         public void ADownloadWithoutActivityTimesOut()
         {
             Check();
-            Relay.Silent = true;
+            Proxy.Silent = true;
             Client.ConnectTimeout = 2000;
             Client.DownloadActivityTimeout = 500;
             List<object> unhandled = new List<object>();

@@ -48,6 +48,18 @@ namespace Security.Tests
             return client;
         }
 
+        /// <summary>
+        /// Sends the client's requests through the proxy, to a host that only the proxy reaches
+        /// (WebProxy bypasses local addresses).
+        /// </summary>
+        protected void UseProxy(AutoUpdateClient client, Proxy proxy)
+        {
+            client.UpdateServiceUri = ServiceUri("updates.test", Port);
+            client.UseProxy = true;
+            client.UseDefaultProxy = false;
+            client.ProxyAddress = "http://127.0.0.1:" + proxy.Port;
+        }
+
         public virtual void Dispose()
         {
             Service.Dispose();

@@ -9,11 +9,11 @@ using System.Threading;
 namespace Security.Tests
 {
     /// <summary>
-    /// A TCP relay to the update service stand-in: the client's proxy (a request with an absolute
-    /// URI goes on to the stand-in) or the address that the client is given. It keeps what the
-    /// client sent, and can answer slowly (Delay ms a KB) or never (Silent).
+    /// The client's HTTP proxy, which sends every request on to the update service stand-in, with
+    /// the host that the client asked for in X-Forwarded-Host. It keeps what the client sent, and
+    /// can answer slowly (Delay ms a KB) or never (Silent).
     /// </summary>
-    public class Relay : IDisposable
+    public class Proxy : IDisposable
     {
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
         private readonly ManualResetEvent _closed = new ManualResetEvent(false);
@@ -22,7 +22,7 @@ namespace Security.Tests
         public int Delay;
         public bool Silent;
 
-        public Relay(int target)
+        public Proxy(int target)
         {
             _target = target;
             _listener.Start();
@@ -78,11 +78,9 @@ namespace Security.Tests
                     _closed.WaitOne();
                     return;
                 }
-                if (Regex.IsMatch(head, @"^\S+ http://"))
-                {
-                    head = Regex.Replace(head, @"^(\S+) http://[^/]+", "$1 ");
-                    head = Regex.Replace(head, @"\nHost: [^\r]*", "\nHost: 127.0.0.1:" + _target);
-                }
+                Match request = Regex.Match(head, @"^(\S+) http://([^/]+)");
+                head = request.Groups[1].Value + " " + head.Substring(request.Length);
+                head = Regex.Replace(head, @"\nHost: [^\r]*", "\nHost: 127.0.0.1:" + _target + "\r\nX-Forwarded-Host: " + request.Groups[2].Value);
                 using (TcpClient server = new TcpClient("127.0.0.1", _target))
                 {
                     NetworkStream toServer = server.GetStream();
