@@ -18,7 +18,7 @@ namespace Security.Tests
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
         private readonly ManualResetEvent _closed = new ManualResetEvent(false);
         private readonly int _target;
-        public readonly StringBuilder Sent = new StringBuilder();
+        private readonly StringBuilder _sent = new StringBuilder();
         public int Delay;
         public bool Silent;
 
@@ -36,7 +36,7 @@ namespace Security.Tests
 
         public string Text
         {
-            get { lock (Sent) return Sent.ToString(); }
+            get { lock (_sent) return _sent.ToString(); }
         }
 
         public void Dispose()
@@ -94,7 +94,7 @@ namespace Security.Tests
 
         private void Record(string text)
         {
-            lock (Sent) Sent.Append(text);
+            lock (_sent) _sent.Append(text);
         }
 
         private void Copy(Stream from, Stream to, int delay, bool record)
