@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.Zip;
+using Org.BouncyCastle.Cms;
 using Sage.Ssdp.Security.Client;
 using Xunit;
 
@@ -114,6 +115,7 @@ namespace Security.Tests
         {
             Check();
             Assert.Equal("http://updates.test:" + Port + "/files/" + Archive, Client.DownloadFileURI(Update));
+            File.WriteAllText(Path.Combine(Download, "Accounts-1.1.msp"), "previous");
 
             int requestId = Client.DownloadUpdate(Update);
 
@@ -122,7 +124,7 @@ namespace Security.Tests
             Assert.Contains(Log, line => line.StartsWith("Downloaded file to: ") && line.EndsWith(Archive));
             Assert.Contains("GET http://updates.test:" + Port + "/files/" + Archive + " HTTP/1.1", Proxy.Text);
             Assert.Contains(Log, line => line.StartsWith("SecurityException: ") && line.Contains("Not a ") && line.Contains(" certificate CN=Update Signer"));
-            Assert.Empty(Directory.GetFileSystemEntries(Download));
+            Assert.Equal("previous", File.ReadAllText(Assert.Single(Directory.GetFileSystemEntries(Download))));
 
             Assert.Throws<Exception>(() => Client.DownloadUpdate(new SoftwareUpdateFile { ProductId = "ACC", VersionId = "1.0", UpdateId = "ACC-9" }));
             using (AutoUpdateClient noDirectory = NewClient())
@@ -209,6 +211,7 @@ namespace Security.Tests
         [InlineData("without signature files", "Invalid file - signature file not ok")]
         [InlineData("signature file changed", "Invalid signature block")]
         [InlineData("signature changed", "Verify failed for CN=Update Signer")]
+        [InlineData("without signers", "No signer certificate")]
         [InlineData("expired", "certificate expired")]
         public void VerifyAndUnpackRunsEveryCheckUpToThePublisherCheck(string archiveIs, string error)
         {
@@ -221,12 +224,14 @@ namespace Security.Tests
             if (archiveIs == "without signature files") Change(archive, "META-INF/UPDATE.DSA", bytes => null);
             if (archiveIs == "signature file changed") Change(archive, "META-INF/UPDATE.SF", bytes => bytes.Concat(Encoding.ASCII.GetBytes("X-Changed: yes\r\n")).ToArray());
             if (archiveIs == "signature changed") Change(archive, "META-INF/UPDATE.DSA", bytes => { bytes[bytes.Length - 1] ^= 1; return bytes; });
+            if (archiveIs == "without signers") Change(archive, "META-INF/UPDATE.DSA", bytes => new CmsSignedDataGenerator().Generate(new CmsSignedData(bytes).SignedContent, true).GetEncoded());
+            File.WriteAllText(Path.Combine(Download, "Accounts-1.1.msp"), "previous");
 
             string result = Client.VerifyAndUnpack(Update, "mine.zip");
 
             Assert.StartsWith("SecurityException: " + archive, result.Replace('\\', '/'));
             Assert.Contains(error, result);
-            Assert.Empty(Directory.GetFileSystemEntries(Download));
+            Assert.Equal("previous", File.ReadAllText(Assert.Single(Directory.GetFileSystemEntries(Download))));
         }
 
         [Fact]

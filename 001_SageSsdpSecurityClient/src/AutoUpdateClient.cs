@@ -520,19 +520,6 @@ namespace Sage.Ssdp.Security.Client
 				{
 					verifyError = "SecurityException: " + fileName + " " + e.Message;
 					OnMessage("SecurityException: " + fileName + " " + e.Message);
-					if (sZip != null)
-					{
-						try
-						{
-							// A failed signature check may still have extracted a file, so that
-							// extracted file is removed as well as the archive.
-							if (File.Exists(_downloadDir + sZip.GetFileName()))
-							{
-								File.Delete(_downloadDir + sZip.GetFileName());
-							}
-						}
-						catch (Exception) { }
-					}
 				}
 				catch (FileNotFoundException e)
 				{

@@ -128,6 +128,7 @@ namespace Sage.Ssdp.Security.Client{
 
 				SignerInformationStore s=sigBlock.GetSignerInfos();
 				ArrayList signers = (ArrayList)s.GetSigners();
+				bool hasCheckedCert = false;
 				
 				foreach(SignerInformation signerr in signers){
 					Logger.Info("getFile signer: "+signerr.SignerID);
@@ -163,7 +164,11 @@ namespace Sage.Ssdp.Security.Client{
 						{
 							throw new System.Security.SecurityException("Untrusted or invalid certificate.");
 						}
+						hasCheckedCert = true;
 					}
+				}
+				if(!hasCheckedCert){
+					throw new System.Security.SecurityException("No signer certificate in the signature block");
 				}
 			}catch(System.Security.SecurityException se){
 				retFile.Close();
@@ -173,8 +178,17 @@ namespace Sage.Ssdp.Security.Client{
 				throw new System.Security.SecurityException("Failed to access certificates -"+e2.Message,e2);
 			}	
 			
-			// At this point, everything checks out, so return the data to the caller
-			return retFile;
+			// At this point, everything checks out, so write the file out and return it to the caller
+			FileStream verifiedFile = null;
+			try{
+				verifiedFile = File.Create(outputFile);
+				retFile.Position = 0;
+				retFile.CopyTo(verifiedFile);
+			}finally{
+				retFile.Close();
+			}
+			verifiedFile.Position = 0;
+			return verifiedFile;
 		}
 		
 		public String GetFileName(){
@@ -375,9 +389,9 @@ namespace Sage.Ssdp.Security.Client{
 		}
 		
 		/**
-		* Reads a file in the update zip file and returns
-		* its input stream, while building the digest for
-		* that file.
+		* Reads a file in the update zip file into a temporary
+		* file, deleted on close, and returns that file's stream,
+		* while building the digest for that file.
 		*/
 		private Stream ReadFile(ZipEntry ze){
 			Logger.Info("readFile "+ze.Name);
@@ -389,10 +403,11 @@ namespace Sage.Ssdp.Security.Client{
 			
 			try{
 				if(outputDir != null){
-					fos = File.Create(ResolveEntryPath(outputDir, ze.Name));
+					outputFile = ResolveEntryPath(outputDir, ze.Name);
 				}else{
-					fos = File.Create(ResolveEntryPath(Directory.GetParent(zipFile.Name).FullName, ze.Name));
+					outputFile = ResolveEntryPath(Directory.GetParent(zipFile.Name).FullName, ze.Name);
 				}
+				fos = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, BUFFERSIZE, FileOptions.DeleteOnClose);
 				byte[] bytes = new byte[BUFFERSIZE];
 				int count;
 				long total = 0;
@@ -402,8 +417,9 @@ namespace Sage.Ssdp.Security.Client{
 					total += bytes.Length;
 				}
 				md.TransformFinalBlock(Encoding.UTF8.GetBytes(string.Empty), 0, 0);
-				inFileToDigest.Add(ze.Name,Convert.ToBase64String(md.Hash));
+				inFileToDigest[ze.Name] = Convert.ToBase64String(md.Hash);
 			}catch(Exception e){
+				if(fos != null) fos.Close();
 				throw new System.Security.SecurityException("Failed to read file:" +e.Message, e);
 			}
 			finally{
@@ -443,11 +459,13 @@ namespace Sage.Ssdp.Security.Client{
 			
 			byte[] bytes = new byte[4096];
 			int count;
-			while ((count = iis.Read(bytes, 0, bytes.Length)) > 0) {
-				bais.Write(bytes,0,count);
+			try{
+				while ((count = iis.Read(bytes, 0, bytes.Length)) > 0) {
+					bais.Write(bytes,0,count);
+				}
+			}finally{
+				iis.Close();
 			}
-
-			iis.Close();
 				
 			if(bais == null) throw new System.IO.FileNotFoundException("Failed to get input stream for manifest file");
 			
@@ -596,6 +614,7 @@ namespace Sage.Ssdp.Security.Client{
 		private ZipFile zipFile = null;
 		private X509Store keyStore = null;
 		private string outputDir = null;
+		private string outputFile = null;
 		private Dictionary<string,string> inFileToDigest = new Dictionary<string,string>();
 		private Dictionary<string,string> manFileToDigest = null;
 		private Dictionary<string,string> sigFileToDigest = null;

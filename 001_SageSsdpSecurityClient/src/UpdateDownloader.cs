@@ -206,25 +206,6 @@ namespace Sage.Ssdp.Security.Client
                 catch (SecurityException ex)
                 {
                     this.OnMessage("SecurityException: " + targetFile + " " + ex.Message);
-                    
-                    // After a signature failure, any file SignedZip named is removed, but only
-                    // after checking that its path stays inside the download folder.
-                    if (signedZip != null)
-                    {
-                        // try to clean up file.
-                        try
-                        {
-                            if (this.IsInsideDownloadDir(this._downloadDir + signedZip.GetFileName())
-                                && File.Exists(this._downloadDir + signedZip.GetFileName()))
-                            {
-                                File.Delete(this._downloadDir + signedZip.GetFileName());
-                            }
-                        }
-                        catch (Exception)
-                        {
-                        }
-                    }
-
                 }
                 catch (FileNotFoundException ex)
                 {
