@@ -264,8 +264,7 @@ namespace Security.Tests
         public void ADownloadWithoutActivityTimesOut()
         {
             Check();
-            Proxy.Silent = true;
-            Client.ConnectTimeout = 2000;
+            Proxy.Delay = 1000;
             Client.DownloadActivityTimeout = 500;
             List<object> unhandled = new List<object>();
             UnhandledExceptionEventHandler handler = (sender, e) => unhandled.Add(e.ExceptionObject);
@@ -278,6 +277,7 @@ namespace Security.Tests
             Thread.Sleep(2500);
             AppDomain.CurrentDomain.UnhandledException -= handler;
             Assert.Empty(unhandled);
+            Assert.Empty(Directory.GetFileSystemEntries(Download));
         }
     }
 }

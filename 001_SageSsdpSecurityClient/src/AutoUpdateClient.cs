@@ -708,7 +708,6 @@ namespace Sage.Ssdp.Security.Client
 			while (!processingEnded)
 			{
 				EventArgs args = null;
-				Queue<EventArgs> queue = this._raisedEvents[requestId];
 
 				EventArgs[] argsList = null;
 				// The queue is drained into a local array under the lock, and subscribers are
@@ -716,6 +715,7 @@ namespace Sage.Ssdp.Security.Client
 				// cannot stall the download thread's Enqueue.
 				lock (_raisedEventsSyncRoot)
 				{
+					Queue<EventArgs> queue = this._raisedEvents[requestId];
 					if (queue.Count > 0)
 					{
 						argsList = new EventArgs[queue.Count];
@@ -755,6 +755,8 @@ namespace Sage.Ssdp.Security.Client
 
 				if (lastActivity < DateTime.UtcNow)
 				{
+					// The downloader is cancelled too, so that it stops and removes its partial file.
+					this.CancelDownload(requestId);
 					OnDownloadCompleted(requestId, false, "Download has timed out.");
 					processingEnded = true;
 				}
@@ -778,7 +780,7 @@ namespace Sage.Ssdp.Security.Client
 
 		private int GetNewRequestId()
 		{
-			Random numberGen = new Random(SysEnv.TickCount);
+			Random numberGen = new Random(Guid.NewGuid().GetHashCode());
 			// The id falls in 1 to int.MaxValue - 1, so 0 is never issued. Draws repeat until the
 			// id is not already in use.
 			int reqId = numberGen.Next(1, int.MaxValue);

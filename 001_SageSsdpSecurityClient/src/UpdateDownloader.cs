@@ -103,6 +103,7 @@ namespace Sage.Ssdp.Security.Client
             this._lastMessage = "Starting download.";
 
             string targetFile = String.Empty;
+            ICSharpCode.SharpZipLib.Zip.ZipFile archive = null;
             try
             {
                 string link = this._update.UpdateFile.DownloadLink.URI;
@@ -157,9 +158,9 @@ namespace Sage.Ssdp.Security.Client
 
                     // Once connected, waits with no time limit for completion or Cancel.
                     this._downloadedEvent.WaitOne();
-                    // Cancel signals _downloadedEvent itself, so this check keeps a partial file
-                    // from being unpacked.
-                    if (_cancelled) return;
+                    // Cancel signals _downloadedEvent itself, and a failed transfer signals it too,
+                    // so this check keeps a partial file from being unpacked.
+                    if (_cancelled || _errorOccured) return;
                 }
                 catch (Exception ex)
                 {
@@ -181,11 +182,11 @@ namespace Sage.Ssdp.Security.Client
                 long fileSize = this._update.UpdateFile.FileSize;
                 
 
-                ICSharpCode.SharpZipLib.Zip.ZipFile archive 
+                archive 
                     = new ICSharpCode.SharpZipLib.Zip.ZipFile(targetFile);
 
-                // SignedZip writes its output into the download directory. A signature mismatch
-                // surfaces as SecurityException below.
+                // SignedZip writes its output into the download directory once the archive is
+                // verified. A signature mismatch surfaces as SecurityException below.
                 SignedZip signedZip = new SignedZip(archive);
 
                 signedZip.SetOutputDirectory(this._downloadDir);
@@ -252,6 +253,11 @@ namespace Sage.Ssdp.Security.Client
                 // find the downloaded file on disk.
                 this.OnComplete(success, this._lastMessage);
 
+                // An early return or a failed setup after the archive was opened leaves it open.
+                if (archive != null)
+                {
+                    archive.Close();
+                }
                 // On any failure the downloaded archive is deleted. On success it is kept.
                 if (!success)
                 {
