@@ -123,6 +123,12 @@ namespace Security.Tests
             Assert.Equal(2, log.filterType(ref types));
             log.resetFilter();
             Assert.Equal(3, log.countEvt());
+            log.AddEvent(February, "dave", "Info", "ajout");
+            Assert.Equal(4, log.countEvt());
+
+            byte[] interrupted = File.ReadAllBytes(log.logFile).Take(20).ToArray();
+            using (FileStream file = new FileStream(log.logFile, FileMode.Append)) file.Write(interrupted, 0, interrupted.Length);
+            Assert.Equal(4, NewLog().countEvt());
 
             Assert.Throws<Exception>(() => new Log { logFile = log.logFile }.AddEvent(January, "eve", "Info", "sans clef"));
         }
@@ -131,6 +137,8 @@ namespace Security.Tests
         public void CleanDatasKeepsOnlyTheFilteredEvents()
         {
             Log log = LogOfThreeEvents();
+            Assert.ThrowsAny<Exception>(() => new Log { logFile = log.logFile, logKey = "une autre clef" }.CleanDatas());
+            Assert.Equal(3, NewLog().countEvt());
             string[] types = { "Erreur" };
             log.filterType(ref types);
 

@@ -133,10 +133,12 @@ namespace Sage.PE.Tools.ToolLog
                     mStream.Seek(0, SeekOrigin.Begin);
                     XmlReader reader = XmlReader.Create(mStream);
                     XmlWriter writerHTML = XmlWriter.Create(logHTML);
-                    transform.Transform(reader, writerHTML);
-
-                    reader.Close();
-                    writerHTML.Close();
+                    try { transform.Transform(reader, writerHTML); }
+                    finally
+                    {
+                        reader.Close();
+                        writerHTML.Close();
+                    }
                 }
             }
             catch (DirectoryNotFoundException ex)
@@ -254,6 +256,7 @@ namespace Sage.PE.Tools.ToolLog
         public void Add(ClsEvent Event)
         {
             SaveToLog(Event);
+            lstEvents = null;
         }
         public void AddEvent(DateTime date, String user, String type, String comment, string version="")
         {
@@ -415,6 +418,7 @@ namespace Sage.PE.Tools.ToolLog
                 for (i = 0; (i + 3) < bStream.Length; i++)
                 {
                     i= Array.FindIndex(bStream, i, x => x.CompareTo(sep[0]) == 0);
+                    if (i < 0 || i + 3 > bStream.Length) { break; }
 
                 if (bStream[i].CompareTo(sep[0]) == 0 && bStream[i + 1].CompareTo(sep[1]) == 0 && bStream[i + 2].CompareTo(sep[2]) == 0)
                 { 
@@ -439,7 +443,7 @@ namespace Sage.PE.Tools.ToolLog
             }
             catch (Exception)
             {
-                return null;
+                throw;
             }
 
 

@@ -220,10 +220,6 @@ namespace Sage.PE.Tools.ToolLog
             mStream.Seek(0, SeekOrigin.Begin);
 
 
-            XmlReader reader = XmlReader.Create(mStream);
-            XmlWriter writerHTML = XmlWriter.Create(logHTML);
-
-
             var transform = new XslCompiledTransform();
             XsltSettings stl = new XsltSettings(false, true);
 
@@ -236,10 +232,14 @@ namespace Sage.PE.Tools.ToolLog
             else
             { transform.Load(logXSL, stl, new XmlUrlResolver()); }
             
-            transform.Transform(reader, writerHTML);
-
-            reader.Close();
-            writerHTML.Close();
+            XmlReader reader = XmlReader.Create(mStream);
+            XmlWriter writerHTML = XmlWriter.Create(logHTML);
+            try { transform.Transform(reader, writerHTML); }
+            finally
+            {
+                reader.Close();
+                writerHTML.Close();
+            }
 
             lstError = null;
         }
