@@ -81,6 +81,7 @@ namespace Security.Tests
             Assert.Equal("texte secret", cr.StrFrBy(encrypted));
             Assert.Equal("texte secret", new clsToolCr().StrFrByK(encrypted, "mot de passe"));
             Assert.Equal("texte secret", cr.StrFrByK(cr.StrToByK("texte secret", "autre mot de passe"), "autre mot de passe"));
+            Assert.Equal("texte secret", cr.StrFrBy(encrypted));
             string wrong = null;
             try
             {

@@ -107,6 +107,7 @@ namespace Sage.PE.Tools.ToolCr
 
             if (l_bH1 == null || l_bH1.Length == 0) throw new ArgumentNullException("H1");
             if (l_bH2 == null || l_bH2.Length == 0) throw new ArgumentNullException("H2");
+            if (l_bH1.Length != l_bH2.Length) return (false);
 
             for (int i = 0; i < l_bH1.Length; i++)
             {
@@ -145,8 +146,8 @@ namespace Sage.PE.Tools.ToolCr
 
         public byte[] StrToByK(string p_st, string p_sk)
         {
-            SetDerivation(p_sk);            
-            return (StrToByKCr(p_st, mbCrK, mbCrIV));            
+            // derived in another instance, so the key of CrKW stays
+            return (new clsToolCr { CrKW = p_sk }.StrToBy(p_st));
         }
 
 
@@ -193,8 +194,7 @@ namespace Sage.PE.Tools.ToolCr
 
         public string StrFrByK(Object p_obj, string p_sk)
         {
-            SetDerivation(p_sk);           
-            return (StrFrByKCr(p_obj, mbCrK, mbCrIV));           
+            return (new clsToolCr { CrKW = p_sk }.StrFrBy(p_obj));
         }
 
 
