@@ -234,13 +234,6 @@ namespace Sage.Ssdp.Security.Client
                         {
                         }
                     }
-                    // Closing the archive releases its handle on the downloaded file before the
-                    // delete attempt in the outer finally.
-                    if (archive != null)
-                    {
-                        archive.Close();
-                        archive = null;
-                    }
                 }
             }
             catch (Exception ex)
@@ -249,15 +242,17 @@ namespace Sage.Ssdp.Security.Client
             }
             finally
             {
-                // Complete is raised before the cleanup below, so on failure handlers may still
-                // find the downloaded file on disk.
-                this.OnComplete(success, this._lastMessage);
-
-                // An early return or a failed setup after the archive was opened leaves it open.
+                // Closing the archive releases its handle on the downloaded file before Complete
+                // and the delete attempt below, early returns and a failed setup included.
                 if (archive != null)
                 {
                     archive.Close();
                 }
+
+                // Complete is raised before the cleanup below, so on failure handlers may still
+                // find the downloaded file on disk.
+                this.OnComplete(success, this._lastMessage);
+
                 // On any failure the downloaded archive is deleted. On success it is kept.
                 if (!success)
                 {
