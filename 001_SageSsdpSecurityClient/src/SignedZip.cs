@@ -184,6 +184,9 @@ namespace Sage.Ssdp.Security.Client{
 				verifiedFile = File.Create(outputFile);
 				retFile.Position = 0;
 				retFile.CopyTo(verifiedFile);
+			}catch(Exception){
+				if(verifiedFile != null) verifiedFile.Close();
+				throw;
 			}finally{
 				retFile.Close();
 			}
