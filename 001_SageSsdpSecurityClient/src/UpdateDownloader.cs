@@ -55,11 +55,12 @@ namespace Sage.Ssdp.Security.Client
         private IWebProxy _proxy;
 
         private int _requestId;
+        private string _directoryError;
 
         /// <summary>
         /// downloadDir must end with a directory separator, because file paths are built by plain
-        /// concatenation. If the directory cannot be created, OnComplete is called from here with
-        /// success false.
+        /// concatenation. If the directory cannot be created, StartDownload reports that through
+        /// Complete with success false and downloads nothing.
         /// </summary>
         public UpdateDownloader(IWebProxy proxy, SoftwareUpdate update, string downloadDir, int connectTimeout, int requestId)
         {
@@ -78,7 +79,7 @@ namespace Sage.Ssdp.Security.Client
             }
             catch(Exception ex)
             {
-                this.OnComplete(false, "Could not created download directory. " + ex.Message);
+                this._directoryError = "Could not created download directory. " + ex.Message;
             }
         }
 
@@ -106,6 +107,11 @@ namespace Sage.Ssdp.Security.Client
             ICSharpCode.SharpZipLib.Zip.ZipFile archive = null;
             try
             {
+                if (this._directoryError != null)
+                {
+                    this.OnMessage(this._directoryError);
+                    return;
+                }
                 string link = this._update.UpdateFile.DownloadLink.URI;
                 this.OnMessage("Download link: " + link);
 
@@ -247,6 +253,10 @@ namespace Sage.Ssdp.Security.Client
                 if (archive != null)
                 {
                     archive.Close();
+                }
+                if (_client != null)
+                {
+                    _client.Dispose();
                 }
 
                 // Complete is raised before the cleanup below, so on failure handlers may still
