@@ -11,7 +11,6 @@ using SysEnv = System.Environment;
 
 using ICSharpCode.SharpZipLib.Zip;
 
-using AutoUpdateEvents = Sage.Ssdp.Security.Client.AutoUpdateEvents;
 using WsCheckFor = Sage.Ssdp.Security.Client.Sdk.CheckForUpdatesWS;
 
 namespace Sage.Ssdp.Security.Client
@@ -66,7 +65,7 @@ namespace Sage.Ssdp.Security.Client
 		[ComVisible(false)]
 		private int _downloadActivityTimeout = 60000;
 		[ComVisible(false)]
-		private Dictionary<string, SoftwareUpdateReference> _lastestUpdates = new Dictionary<string, SoftwareUpdateReference>();
+		private Dictionary<string, SoftwareUpdateReference> _latestUpdates = new Dictionary<string, SoftwareUpdateReference>();
 		[ComVisible(false)]
 		private Dictionary<int, DownloadReference> _downloads = new Dictionary<int, DownloadReference>();
 		[ComVisible(false)]
@@ -500,7 +499,6 @@ namespace Sage.Ssdp.Security.Client
 
 
 				fileName = _downloadDir + fileName;
-				long fileSize = su.UpdateFile.FileSize;
 
 				ZipFile zipFile = new ZipFile(fileName);
 				SignedZip sZip = new SignedZip(zipFile);
@@ -886,9 +884,8 @@ namespace Sage.Ssdp.Security.Client
 			service.Url = this.UpdateServiceUri;
 			// The timeout is in milliseconds (default 30000).
 			service.Timeout = this.CheckTimeout;
-			Sdk.UpdateServiceSoapNotKeepAlive2 updateService = service;
 
-			updateService.Proxy = GetProxy();
+			service.Proxy = GetProxy();
 
 			WsCheckFor.SoftwareUpdateBundle[] bundles = null;
 			WsCheckFor.Attribute[] feedAttributes = null;
@@ -898,7 +895,7 @@ namespace Sage.Ssdp.Security.Client
 				// Possible exceptions: SoapException, WebException, Exception
 
 				//Get the list of applications
-				WsCheckFor.CheckForUpdatesResponse resp = updateService.CheckForUpdates(sUpdate);
+				WsCheckFor.CheckForUpdatesResponse resp = service.CheckForUpdates(sUpdate);
 
 				bundles = resp.SoftwareUpdateBundle;
 				feedAttributes = resp.Attributes;
@@ -909,7 +906,7 @@ namespace Sage.Ssdp.Security.Client
 					// The cache is cleared only after the service has answered, so a failed check
 					// keeps the previous updates resolvable. After a successful check, updates
 					// from earlier checks can no longer be downloaded or verified.
-					_lastestUpdates.Clear();
+					_latestUpdates.Clear();
 				}
 				OnMessage("Processing response...");
 				// Process response
@@ -929,7 +926,7 @@ namespace Sage.Ssdp.Security.Client
 								// If two updates produce the same key, Add throws. The general
 								// catch below then turns the whole check into an error response,
 								// and the cache is left partly filled.
-								_lastestUpdates.Add(GetUpdateKey(su), suRef);
+								_latestUpdates.Add(GetUpdateKey(su), suRef);
 							}
 							OnMessage("Received update :" + suf.FriendlyName);
 							updates.Add(suf);
@@ -993,9 +990,9 @@ namespace Sage.Ssdp.Security.Client
 			SoftwareUpdateReference su = null;
 			lock (_sharedSyncRoot)
 			{
-				if (_lastestUpdates != null)
+				if (_latestUpdates != null)
 				{
-					_lastestUpdates.TryGetValue(GetUpdateKey(update), out su);
+					_latestUpdates.TryGetValue(GetUpdateKey(update), out su);
 				}
 			}
 			if (su == null)
