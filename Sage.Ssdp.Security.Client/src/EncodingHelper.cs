@@ -92,10 +92,8 @@ namespace Sage.Ssdp.Security.Client
         public static string base64Encode(string data)
         {          
            
-              byte[] encbuff = new byte[data.Length];
-              encbuff = System.Text.Encoding.UTF8.GetBytes(data);
-              string retEncbuff = System.Convert.ToBase64String(encbuff);
-              return retEncbuff;
+              byte[] encbuff = System.Text.Encoding.UTF8.GetBytes(data);
+              return System.Convert.ToBase64String(encbuff);
            
             
         }

@@ -130,15 +130,15 @@ namespace Sage.Ssdp.Security.Client{
 				ArrayList signers = (ArrayList)s.GetSigners();
 				bool hasCheckedCert = false;
 				
-				foreach(SignerInformation signerr in signers){
-					Logger.Info("getFile signer: "+signerr.SignerID);
-					signer.Issuer  = ((X509CertStoreSelector)signerr.SignerID).Issuer;
-					signer.SerialNumber = ((X509CertStoreSelector)signerr.SignerID).SerialNumber;
+				foreach(SignerInformation signerInfo in signers){
+					Logger.Info("getFile signer: "+signerInfo.SignerID);
+					signer.Issuer  = signerInfo.SignerID.Issuer;
+					signer.SerialNumber = signerInfo.SignerID.SerialNumber;
 					
 					ICollection detailsMatched = details.GetMatches(signer);
 					foreach(X509Certificate cert in detailsMatched){
 						Logger.Info("getFile checking cert "+cert.ToString());
-						if (!signerr.Verify(cert)){
+						if (!signerInfo.Verify(cert)){
 							throw new System.Security.SecurityException ("Verify failed for "+cert.SubjectDN.ToString());
 						}
 						cert.CheckValidity();
@@ -413,11 +413,9 @@ namespace Sage.Ssdp.Security.Client{
 				fos = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, BUFFERSIZE, FileOptions.DeleteOnClose);
 				byte[] bytes = new byte[BUFFERSIZE];
 				int count;
-				long total = 0;
 				while ((count = iis.Read(bytes, 0, BUFFERSIZE)) > 0){
 					fos.Write(bytes,0,count); // write it locally
 					md.TransformBlock(bytes, 0, count, bytes, 0);
-					total += bytes.Length;
 				}
 				md.TransformFinalBlock(Encoding.UTF8.GetBytes(string.Empty), 0, 0);
 				inFileToDigest[ze.Name] = Convert.ToBase64String(md.Hash);

@@ -185,11 +185,8 @@ namespace Sage.Ssdp.Security.Client
                 // The signature from the service is handed to SignedZip along with the archive.
                 string signature = this._update.UpdateFile.DownloadVerification.Signature;
                 this.OnMessage("Principal X.509 signature: " + signature);
-                long fileSize = this._update.UpdateFile.FileSize;
-                
 
-                archive 
-                    = new ICSharpCode.SharpZipLib.Zip.ZipFile(targetFile);
+                archive = new ICSharpCode.SharpZipLib.Zip.ZipFile(targetFile);
 
                 // SignedZip writes its output into the download directory once the archive is
                 // verified. A signature mismatch surfaces as SecurityException below.
