@@ -110,7 +110,7 @@ namespace Sage.PE.Tools.ToolArch
                             int i = 1;
                             foreach (var item in zip.Entries)
                             {
-                                writer.WriteLine("Content_" + i + cTab +  item.FullName.ToString());
+                                writer.WriteLine("Content_" + i + cTab +  item.FullName);
                                 i++;
                             }
                         }

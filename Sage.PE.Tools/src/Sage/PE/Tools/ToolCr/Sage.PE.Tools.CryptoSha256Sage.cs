@@ -86,7 +86,7 @@ namespace Sage.PE.Tools.ToolCr
             byte[] l_bH = (byte[])p_objH;
             if (l_bH == null || l_bH.Length == 0) throw new ArgumentNullException("h");
 
-            return (Convert.ToBase64String((byte[])l_bH));
+            return (Convert.ToBase64String(l_bH));
         }
 
 
